@@ -17,7 +17,8 @@ using System.Web;
 using System.Web.Script.Serialization;
 
 internal static class Client {
- public const string Origin = "https://service.example";
+ // XENON_ORIGIN points the client at another service, such as the stand-in in stubs/Server.
+ public static readonly string Origin = Environment.GetEnvironmentVariable("XENON_ORIGIN") ?? "https://service.example";
  public const int Version = 6;
  public const string VersionName = "2.2.0";
  const int MaxResponseBytes = 10 * 1024 * 1024;
@@ -116,8 +117,10 @@ internal static class Client {
   // are accepted.
   if (path == null || !path.StartsWith("/", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal) || path.Contains("\\")) return null;
   Uri uri;
-  // The resolved URI is checked again, so Open starts nothing for paths leaving this origin.
-  if (!Uri.TryCreate(new Uri(Origin), path, out uri) || uri.Scheme != "https" || uri.Host != "service.example" || !uri.IsDefaultPort || uri.UserInfo.Length != 0) return null;
+  // The resolved URI is checked again against the origin's scheme, host and port, so Open starts
+  // nothing for paths leaving this origin.
+  var origin = new Uri(Origin);
+  if (!Uri.TryCreate(origin, path, out uri) || uri.Scheme != origin.Scheme || uri.Host != origin.Host || uri.Port != origin.Port || uri.UserInfo.Length != 0) return null;
   return uri;
  }
  public static void Open(string path) { var uri = Address(path); if (uri != null) Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
