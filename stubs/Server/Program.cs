@@ -23,10 +23,11 @@ async Task<JsonObject> Body(HttpRequest request) {
     try { return await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject(); } catch (JsonException) { return new JsonObject(); }
 }
 string Field(JsonObject body, string key) => body[key] is JsonValue value && value.TryGetValue(out string text) ? text : "";
+string Url(string platform) => (string)data["releases"][platform]["latest"]["url"];
 // The release's size and hash come from the file its url serves.
 JsonObject Release(string platform) {
     var latest = data["releases"][platform]["latest"].DeepClone().AsObject();
-    var bytes = File.ReadAllBytes(Path.Combine(root, "releases", Path.GetFileName((string)latest["url"])));
+    var bytes = File.ReadAllBytes(Path.Combine(root, "releases", Path.GetFileName(Url(platform))));
     latest["size"] = bytes.Length;
     latest["sha256"] = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
     return latest;
@@ -58,10 +59,11 @@ app.MapPost("/api/client/windows-auth", () => {
     lock (state) state.Pairings.Add(pairing);
     return Results.Json(new { verification_url = "/client/windows/verify/" + pairing.Id, pairing_code = pairing.Code, device_code = pairing.DeviceCode });
 });
+IResult Confirmed() => Page("已确认登录", "<p>可以回到 Xenon 客户端。</p>");
 app.MapGet("/client/windows/verify/{id}", (string id) => {
     Pairing pairing; lock (state) pairing = state.Pairings.FirstOrDefault(item => item.Id == id);
     if (pairing == null) return Results.NotFound();
-    if (pairing.Approved) return Page("已确认登录", "<p>可以回到 Xenon 客户端。</p>");
+    if (pairing.Approved) return Confirmed();
     return Page("确认登录 Xenon", "<p>确认客户端显示的识别码与此处一致：</p><p><strong>" + pairing.Code.Insert(3, " ") + "</strong></p><p>账户：" + Enc(state.Username) + "</p><form method=\"post\"><button>确认登录</button></form>");
 });
 app.MapPost("/client/windows/verify/{id}", (string id) => {
@@ -70,7 +72,7 @@ app.MapPost("/client/windows/verify/{id}", (string id) => {
         if (pairing == null) return Results.NotFound();
         pairing.Approved = true;
     }
-    return Page("已确认登录", "<p>可以回到 Xenon 客户端。</p>");
+    return Confirmed();
 });
 app.MapPost("/api/client/windows-auth/token", async (HttpRequest request) => {
     var deviceCode = Field(await Body(request), "device_code");
@@ -128,10 +130,11 @@ app.MapPost("/api/client/library/sync", () => {
     }
 });
 
+IResult Missing() => Error(404, "作业不存在。");
 IResult Homework(int id, bool parse) {
     lock (state) {
-        var item = state.Items.FirstOrDefault(row => row.Id == id);
-        if (item == null) return Error(404, "作业不存在。");
+        var item = state.Find(id);
+        if (item == null) return Missing();
         if (parse) item.Parsed = item.Source.DeepClone().AsObject();
         var result = item.Parsed == null ? new JsonObject() : item.Parsed.DeepClone().AsObject();
         result["title"] = item.Title;
@@ -142,8 +145,8 @@ app.MapGet("/api/client/homework/{id:int}", (int id) => Homework(id, false));
 app.MapPost("/api/client/homework/{id:int}", (int id) => Homework(id, true));
 app.MapPost("/api/client/homework/{id:int}/share", (int id) => {
     lock (state) {
-        var item = state.Items.FirstOrDefault(row => row.Id == id);
-        if (item == null) return Error(404, "作业不存在。");
+        var item = state.Find(id);
+        if (item == null) return Missing();
         var code = Random(24);
         state.Shares[code] = (item, DateTimeOffset.UtcNow.AddDays(7));
         return Results.Json(new { path = "/share/" + code });
@@ -207,7 +210,7 @@ app.MapGet("/register", () => Page("注册氙维网账户", "<p>这是服务的�
 app.MapGet("/forgot-password", () => Page("找回密码", "<p>这是服务的替身页面：找回密码在正式站点完成。</p>"));
 app.MapGet("/account/email", () => Page("绑定邮箱", "<p>这是服务的替身页面：邮箱绑定在正式站点完成。</p>"));
 app.MapGet("/admin", () => Page("管理后台", "<p>这是服务的替身页面：管理后台在正式站点。</p>"));
-app.MapGet("/download", () => Page("下载 Xenon", "<p><a href=\"" + (string)Release("windows")["url"] + "\">Windows 版</a> · <a href=\"" + (string)Release("android")["url"] + "\">Android 版</a></p>"));
+app.MapGet("/download", () => Page("下载 Xenon", "<p><a href=\"" + Url("windows") + "\">Windows 版</a> · <a href=\"" + Url("android") + "\">Android 版</a></p>"));
 
 app.Run();
 
@@ -222,6 +225,7 @@ sealed class State {
     public readonly HashSet<string> Sessions = new(), UsedCodes = new();
     public readonly List<Item> Items = new();
     public readonly Dictionary<string, (Item Item, DateTimeOffset Expires)> Shares = new();
+    public Item Find(int id) => Items.FirstOrDefault(item => item.Id == id);
     public State(JsonNode data) {
         Username = (string)data["account"]["username"];
         Password = (string)data["account"]["password"];

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -69,7 +68,7 @@ public class ServiceTests {
   Assert.NotEmpty(Client.Items(Client.Get(sync, "unavailable_statuses")));
   var library = await Client.Send("GET", "/api/client/library", token);
   Assert.Equal("ETS100 139****0002", Client.Text(library, "binding"));
-  var starts = Client.Items(Client.Get(library, "items")).Cast<Dictionary<string, object>>().Select(item => new Assignment { StartsAt = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(Client.Get(item, "starts_at"))), Status = Client.Text(item, "ets_list_status") }).ToList();
+  var starts = Client.Items(Client.Get(library, "items")).Cast<Dictionary<string, object>>().Select(item => new Assignment { StartsAt = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(Client.Get(item, "starts_at"))) }).ToList();
   Assert.Equal(new[] { true, false }, starts.Select(item => item.Recent(DateTimeOffset.UtcNow)));
   await Client.Send("DELETE", "/api/client/ets", token);
   Assert.Equal("", Client.Text(await Client.Send("GET", "/api/client/library", token), "binding"));

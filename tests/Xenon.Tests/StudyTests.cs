@@ -10,10 +10,9 @@ public class StudyTests {
  static string Temporary(string extension) { return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension); }
  static string Zip(params KeyValuePair<string, string>[] entries) {
   var path = Temporary(".zip");
-  using (var archive = ZipFile(path)) foreach (var entry in entries) using (var writer = new StreamWriter(archive.CreateEntry(entry.Key).Open())) writer.Write(entry.Value);
+  using (var archive = new ZipArchive(File.Create(path), ZipArchiveMode.Create)) foreach (var entry in entries) using (var writer = new StreamWriter(archive.CreateEntry(entry.Key).Open())) writer.Write(entry.Value);
   return path;
  }
- static ZipArchive ZipFile(string path) { return new ZipArchive(File.Create(path), ZipArchiveMode.Create); }
  static KeyValuePair<string, string> Entry(string name, string text) { return new KeyValuePair<string, string>(name, text); }
  static List<Question> Append(string json, bool cloud = false) { var result = new List<Question>(); Study.Append(Client.Object(json), result, cloud, 0); return result; }
 
