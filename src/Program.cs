@@ -2,26 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Documents;
-using System.Windows.Diagnostics;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using System.Windows.Automation;
@@ -784,7 +776,7 @@ internal sealed class XenonWindow : Window {
     private void JumpTo(FrameworkElement target) {
         var scroll = pageScroll;
         if (scroll == null || target == null) return;
-        scroll.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
+        scroll.Dispatcher.BeginInvoke(DispatcherPriority.Loaded,
             (Action)delegate {
                 if (pageScroll != scroll || !target.IsDescendantOf(scroll)) return;
                 scroll.UpdateLayout();
