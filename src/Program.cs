@@ -348,12 +348,12 @@ internal sealed class XenonWindow : Window {
     }
 
     /// <summary>
-    /// The Download tab gets a dot when the server's latest "code" is above 6. The tooltip changes
-    /// with it.
+    /// The Download tab gets a dot when the server's latest "code" is above this client's version.
+    /// The tooltip changes with it.
     /// </summary>
     private void MarkUpdate() {
         if (downloadNav == null) return;
-        bool available = Client.Number(latest, "code") > 6;
+        bool available = Client.Number(latest, "code") > Client.Version;
         downloadNav.Content = available ? "下载 ·" : "下载";
         downloadNav.ToolTip = available ? "有新版本" : "下载";
     }
@@ -667,8 +667,8 @@ internal sealed class XenonWindow : Window {
             MarkUpdate();
             announcement = Client.Get(response, "announcement") as Dictionary<string, object>;
             var previousMinimum = forced;
-            // A "minimum" above 6 forces the update screen.
-            forced = Client.Number(response, "minimum") > 6;
+            // A "minimum" above this client's version forces the update screen.
+            forced = Client.Number(response, "minimum") > Client.Version;
             if (forced) { Required(); return; }
             // The requirement has just been lifted, so the normal screen comes back: sign-in if
             // there is no token, otherwise the library.
@@ -678,8 +678,8 @@ internal sealed class XenonWindow : Window {
                 });
             }
             // A manual check always lands on the Downloads page and reports the result there.
-            if (manual) { Downloads(); status.Text = Client.Number(latest, "code") > 6 ? "可以下载新版本" : "当前为最新版本"; }
-            else if (!busy && Client.Number(latest, "code") > 6) status.Text = "有新版本，可在「下载」中查看";
+            if (manual) { Downloads(); status.Text = Client.Number(latest, "code") > Client.Version ? "可以下载新版本" : "当前为最新版本"; }
+            else if (!busy && Client.Number(latest, "code") > Client.Version) status.Text = "有新版本，可在「下载」中查看";
         } catch (Exception) {
             if (manual) status.Text = "无法获取更新，请稍后重试";
         } finally { polling = false; }
