@@ -358,8 +358,8 @@ internal sealed class XenonWindow : Window {
         downloadNav.ToolTip = available ? "有新版本" : "下载";
     }
 
-    private void Toolbar(string text, Action take) {
-        var command = Button(text, take, true); command.HorizontalAlignment = HorizontalAlignment.Left;
+    private void Toolbar(string text, Action click) {
+        var command = Button(text, click, true); command.HorizontalAlignment = HorizontalAlignment.Left;
         actions.Children.Add(command);
     }
 
@@ -666,13 +666,13 @@ internal sealed class XenonWindow : Window {
             latest = Client.Get(response, "latest") as Dictionary<string, object>;
             MarkUpdate();
             announcement = Client.Get(response, "announcement") as Dictionary<string, object>;
-            var previousMinimum = forced;
+            var wasForced = forced;
             // A "minimum" above this client's version forces the update screen.
             forced = Client.Number(response, "minimum") > Client.Version;
             if (forced) { Required(); return; }
             // The requirement has just been lifted, so the normal screen comes back: sign-in if
             // there is no token, otherwise the library.
-            if (previousMinimum) {
+            if (wasForced) {
                 if (token == null) Login(); else await Work("正在读取作业…", async delegate {
                     await LoadLibrary(); Home();
                 });
