@@ -31,8 +31,7 @@ internal static class Client {
   ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
   // With redirects off, a 3xx reply is not a success status. It becomes an ApiError with that
   // code.
-  var h = new HttpClientHandler { AllowAutoRedirect = false };
-  Http = new HttpClient(h) { Timeout = Timeout.InfiniteTimeSpan, MaxResponseContentBufferSize = MaxResponseBytes };
+  Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = Timeout.InfiniteTimeSpan, MaxResponseContentBufferSize = MaxResponseBytes };
  }
  static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = MaxResponseBytes, RecursionLimit = 70 }; }
  public static Dictionary<string, object> Object(string value) { return Json().Deserialize<Dictionary<string, object>>(value.TrimStart('\uFEFF')); }
@@ -70,7 +69,7 @@ internal static class Client {
      // A 204 returns an empty map, never null, so callers can read keys from it.
      if (response.StatusCode == HttpStatusCode.NoContent) return Map();
      var text = (await response.Content.ReadAsStringAsync().ConfigureAwait(false)).TrimStart('\uFEFF').TrimStart();
-     var result = default(Dictionary<string, object>);
+     Dictionary<string, object> result = null;
      // A body that is missing, not an object, or malformed leaves result null. On an error status
      // the generic HTTP message is used; on success it throws below.
      if (text.StartsWith("{", StringComparison.Ordinal)) try { result = Object(text); } catch (ArgumentException) { } catch (InvalidOperationException) { }
@@ -166,7 +165,7 @@ internal static class Study {
   var questions = Client.Get(data, "questions") ?? Client.Get(info, "xtlist") ?? Client.Get(data, "xtlist");
   var caption = Clean(Client.Text(data, "caption")); if (caption.Length == 0) caption = "题目";
   var source = Clean(Client.Text(data, "source_text"));
-  if (source.Length == 0) source = string.Join("\n\n", Client.Items(Client.Get(data, "materials")).Cast<object>().OfType<Dictionary<string, object>>().Select(material => Clean(Client.Text(material, "text"))).Where(value => value.Length > 0).Distinct());
+  if (source.Length == 0) source = string.Join("\n\n", Client.Items(Client.Get(data, "materials")).OfType<Dictionary<string, object>>().Select(material => Clean(Client.Text(material, "text"))).Where(value => value.Length > 0).Distinct());
   var number = 0;
   foreach (var item in Client.Items(questions)) {
    var row = item as Dictionary<string, object>; if (row == null) continue;

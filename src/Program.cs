@@ -756,11 +756,10 @@ internal sealed class XenonWindow : Window {
         return grid;
     }
 
-    private DockPanel SectionTitle(string title, UIElement accessory = null) {
+    private DockPanel SectionTitle(string title, FrameworkElement accessory = null) {
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
         if (accessory != null) {
-            var accessoryElement = (FrameworkElement)accessory;
-            accessoryElement.VerticalAlignment = VerticalAlignment.Center;
+            accessory.VerticalAlignment = VerticalAlignment.Center;
             DockPanel.SetDock(accessory, Dock.Right);
             row.Children.Add(accessory);
         }
