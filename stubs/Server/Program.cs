@@ -24,7 +24,7 @@ async Task<JsonObject> Body(HttpRequest request) {
 }
 string Field(JsonObject body, string key) => body[key] is JsonValue value && value.TryGetValue(out string text) ? text : "";
 string Url(string platform) => (string)data["releases"][platform]["latest"]["url"];
-// The release's size and hash come from the file its url serves.
+// The release's size and hash come from the file its url serves, read once at start.
 JsonObject Release(string platform) {
     var latest = data["releases"][platform]["latest"].DeepClone().AsObject();
     var bytes = File.ReadAllBytes(Path.Combine(root, "releases", Path.GetFileName(Url(platform))));
@@ -32,6 +32,8 @@ JsonObject Release(string platform) {
     latest["sha256"] = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
     return latest;
 }
+var windowsRelease = Release("windows");
+var androidRelease = Release("android");
 int minimum = (int)data["releases"]["windows"]["minimum"];
 
 // A client below the Windows release's minimum gets 426 everywhere but the release manifests.
@@ -199,8 +201,8 @@ app.MapPost("/api/client/account/password", async (HttpRequest request) => {
     return Results.NoContent();
 });
 
-app.MapGet("/api/client/releases/windows", () => Results.Json(new { latest = Release("windows"), minimum, announcement = data["releases"]["windows"]["announcement"] }));
-app.MapGet("/api/client/releases/android", () => Results.Json(new { latest = Release("android") }));
+app.MapGet("/api/client/releases/windows", () => Results.Json(new { latest = windowsRelease, minimum, announcement = data["releases"]["windows"]["announcement"] }));
+app.MapGet("/api/client/releases/android", () => Results.Json(new { latest = androidRelease }));
 app.MapGet("/releases/{file}", (string file) => {
     var path = Path.Combine(root, "releases", Path.GetFileName(file));
     return File.Exists(path) ? Results.File(path, "application/octet-stream", Path.GetFileName(file)) : Results.NotFound();
